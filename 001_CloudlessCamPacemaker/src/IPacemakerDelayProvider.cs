@@ -1,0 +1,6 @@
+namespace CloudlessCam.Pacemaker;
+
+public interface IPacemakerDelayProvider
+{
+    Task DelayAsync(TimeSpan delay, CancellationToken cancellationToken);
+}

@@ -1,0 +1,8 @@
+namespace CloudlessCam.Pacemaker;
+
+public interface IPacemakerProcessService
+{
+    bool IsProcessRunning(string processName);
+
+    bool RestartProcess(PacemakerConfiguration config);
+}
