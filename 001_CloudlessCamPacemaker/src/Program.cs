@@ -17,6 +17,9 @@ internal class Program
     // Track whether shutdown handlers have been registered
     private static bool _shutdownHandlersRegistered;
 
+    // Keeps the SIGTERM registration alive for the lifetime of the process
+    private static PosixSignalRegistration? _terminateSignalRegistration;
+
     // Track whether startup has been logged once
     private static bool _startupLogged;
 
@@ -66,6 +69,9 @@ internal class Program
             ShowHelp();
             return;
         }
+
+        LogStartupOnce();
+        DotNetCoreEncoding.InitializeProviders();
 
         var shouldHideConsoleWindow = IsWindowsPlatformProvider();
         if (shouldHideConsoleWindow)
@@ -246,6 +252,9 @@ internal class Program
         
         // Handle process shutdown (SIGTERM, SIGHUP, etc.)
         AppDomain.CurrentDomain.ProcessExit += HandleProcessExit;
+
+        // Handle SIGTERM, which no longer raises ProcessExit on .NET 10
+        _terminateSignalRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, HandleTerminateSignal);
     }
 
     private static void HandleUnhandledException(object sender, UnhandledExceptionEventArgs e)
@@ -270,6 +279,13 @@ internal class Program
     {
         Info("Received Ctrl+C signal - initiating graceful shutdown");
         e.Cancel = true; // Prevent immediate process termination
+        _cancellationTokenSource?.Cancel();
+    }
+
+    private static void HandleTerminateSignal(PosixSignalContext context)
+    {
+        Info("Received SIGTERM signal - initiating graceful shutdown");
+        context.Cancel = true; // Prevent immediate process termination
         _cancellationTokenSource?.Cancel();
     }
 

@@ -62,4 +62,9 @@ internal static partial class CommandLineArgumentHelper
 
         return builder.ToString();
     }
+
+    private static bool RequiresQuotes(string argument)
+    {
+        return argument.Any(character => char.IsWhiteSpace(character) || character == '"');
+    }
 }

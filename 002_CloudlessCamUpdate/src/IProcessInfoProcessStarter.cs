@@ -1,0 +1,8 @@
+using System.Diagnostics;
+
+namespace CloudlessCam.Update;
+
+internal interface IProcessInfoProcessStarter
+{
+    Process Start(ProcessStartInfo startInfo);
+}

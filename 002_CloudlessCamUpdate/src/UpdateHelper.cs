@@ -1,0 +1,7 @@
+namespace CloudlessCam.Update
+{
+    public static class UpdateHelper
+    {
+        public static string WorkingDirectoryPath => AppContext.BaseDirectory;
+    }
+}
