@@ -248,7 +248,7 @@ namespace CloudlessCam.Pacemaker
 			var fullFileName = System.IO.Path.GetFileName(sourceFilePath);
 			var proc = System.Diagnostics.Process.GetCurrentProcess();
 			var processName = $"{proc.ProcessName}:{proc.Id}";
-			return $"<{Entry}><{Timestamp}>{timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)}</{Timestamp}><{Label}>{tag}</{Label}><{Process}>{processName}</{Process}><{MemberName}>{memberName}</{MemberName}><{SourceFile}>{fullFileName}</{SourceFile}><{LineNumber}>{sourceLineNumber}</{LineNumber}><{Message}>{msg}</{Message}></{Entry}>\r\n";
+			return $"<{Entry}><{Timestamp}>{timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)}</{Timestamp}><{Label}>{tag}</{Label}><{Process}>{processName}</{Process}><{MemberName}>{memberName}</{MemberName}><{SourceFile}>{fullFileName}</{SourceFile}><{LineNumber}>{sourceLineNumber}</{LineNumber}><{Message}>{System.Security.SecurityElement.Escape(msg)}</{Message}></{Entry}>\r\n";
 		}
 
 		private static async Task LogWriterAsync(CancellationToken cancellationToken)
@@ -260,17 +260,16 @@ namespace CloudlessCam.Pacemaker
 
 			try
 			{
-				while (!cancellationToken.IsCancellationRequested)
+				while (!cancellationToken.IsCancellationRequested && !reader.Completion.IsCompleted)
 				{
-					var readTask = reader.ReadAsync(cancellationToken).AsTask();
+					var readTask = reader.WaitToReadAsync(cancellationToken).AsTask();
 					var timeoutTask = Task.Delay(flushInterval, cancellationToken);
 
 					var completed = await Task.WhenAny(readTask, timeoutTask).ConfigureAwait(false);
 
-					if (completed == readTask && readTask.IsCompletedSuccessfully)
+					if (completed == readTask && readTask.IsCompletedSuccessfully && reader.TryRead(out var readEntry))
 					{
-						var logEntry = await readTask;
-						var formatted = GetLogEntryText(logEntry.Tag, logEntry.Message, logEntry.MemberName, logEntry.SourceFilePath, logEntry.SourceLineNumber, logEntry.Timestamp);
+						var formatted = GetLogEntryText(readEntry.Tag, readEntry.Message, readEntry.MemberName, readEntry.SourceFilePath, readEntry.SourceLineNumber, readEntry.Timestamp);
 						writeBuffer.Add(formatted);
 					}
 
@@ -391,11 +390,11 @@ namespace CloudlessCam.Pacemaker
 		{
 			try
 			{
-				shutdownTokenSource.Cancel();
 				logChannel.Writer.TryComplete();
 				
 				if (!writerTask.Wait(TimeSpan.FromSeconds(5)))
 				{
+					shutdownTokenSource.Cancel();
 					while (logChannel.Reader.TryRead(out var logEntry))
 					{
 						try

@@ -184,7 +184,15 @@ internal class Program
         if (config.StartupDelaySeconds > 0)
         {
             Info($"Delaying pacemaker start by {config.StartupDelaySeconds.ToString(CultureInfo.InvariantCulture)} seconds");
-            await DelayProvider(TimeSpan.FromSeconds(config.StartupDelaySeconds), token);
+            try
+            {
+                await DelayProvider(TimeSpan.FromSeconds(config.StartupDelaySeconds), token);
+            }
+            catch (OperationCanceledException ex) when (token.IsCancellationRequested)
+            {
+                Logging.Debug(ex);
+                return;
+            }
         }
 
         await RunPacemakerSupervisorAsync(config, token);

@@ -59,6 +59,20 @@ public class ProgramTests
         Assert.Contains("Pacemaker Background Service stopped", output);
     }
 
+    [Fact]
+    public async Task CtrlCDuringStartupDelayExitsWithoutCrash()
+    {
+        using var process = StartPacemaker();
+        await ReadUntilAsync(process, "Delaying pacemaker start by 60 seconds");
+
+        Process.Start("kill", $"-INT {process.Id.ToString()}")!.WaitForExit();
+        var output = await ReadUntilAsync(process, "Process exit event triggered");
+
+        Assert.True(process.WaitForExit(10000));
+        Assert.Equal(0, process.ExitCode);
+        Assert.DoesNotContain("Unhandled exception", output);
+    }
+
     private static Process StartPacemaker(params string[] arguments)
     {
         var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "CloudlessCamPacemaker"))

@@ -203,7 +203,7 @@ namespace CloudlessCam.Update
             var process = System.Diagnostics.Process.GetCurrentProcess();
             string processInfo = $"{process.ProcessName}:{process.Id}";
             var timestampFormatted = timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-            string text = $"<{Entry}><{Timestamp}>{timestampFormatted}</{Timestamp}><{Label}>{tag}</{Label}><{Process}>{processInfo}</{Process}><{MemberName}>{memberName}</{MemberName}><{SourceFile}>{sourceFile}</{SourceFile}><{LineNumber}>{sourceLineNumber}</{LineNumber}><{Message}>{msg}</{Message}></{Entry}>" + "\r\n";
+            string text = $"<{Entry}><{Timestamp}>{timestampFormatted}</{Timestamp}><{Label}>{tag}</{Label}><{Process}>{processInfo}</{Process}><{MemberName}>{System.Security.SecurityElement.Escape(memberName)}</{MemberName}><{SourceFile}>{sourceFile}</{SourceFile}><{LineNumber}>{sourceLineNumber}</{LineNumber}><{Message}>{System.Security.SecurityElement.Escape(msg)}</{Message}></{Entry}>" + "\r\n";
             return text;
         }
 
@@ -237,18 +237,17 @@ namespace CloudlessCam.Update
 
             try
             {
-                while (!cancellationToken.IsCancellationRequested)
+                while (!cancellationToken.IsCancellationRequested && !reader.Completion.IsCompleted)
                 {
-                    var readTask = reader.ReadAsync(cancellationToken).AsTask();
+                    var readTask = reader.WaitToReadAsync(cancellationToken).AsTask();
                     var delayTask = Task.Delay(flushInterval, cancellationToken);
 
                     var completedTask = await Task.WhenAny(readTask, delayTask);
 
-                    if (completedTask == readTask && readTask.IsCompletedSuccessfully)
+                    if (completedTask == readTask && readTask.IsCompletedSuccessfully && reader.TryRead(out var readEntry))
                     {
-                        var logEntry = await readTask;
-                        string entryText = GetLogEntryText(logEntry.Tag, logEntry.Message, logEntry.MemberName,
-                            logEntry.SourceFilePath, logEntry.SourceLineNumber, logEntry.Timestamp);
+                        string entryText = GetLogEntryText(readEntry.Tag, readEntry.Message, readEntry.MemberName,
+                            readEntry.SourceFilePath, readEntry.SourceLineNumber, readEntry.Timestamp);
                         buffer.Add(entryText);
                     }
 
@@ -366,10 +365,10 @@ namespace CloudlessCam.Update
         {
             try
             {
-                shutdownTokenSource.Cancel();
                 logChannel.Writer.TryComplete();
 
                 var finished = writerTask.Wait(TimeSpan.FromSeconds(5));
+                shutdownTokenSource.Cancel();
 
                 if (!finished)
                 {
