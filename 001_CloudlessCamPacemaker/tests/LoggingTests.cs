@@ -24,12 +24,13 @@ public class LoggingTests
     [Fact]
     public async Task ExceptionTextWithAngleBracketsAndAmpersandsStaysWellFormedXml()
     {
-        var exception = new InvalidOperationException($"List<int> & {Guid.NewGuid()}");
+        var id = Guid.NewGuid().ToString();
+        var exception = new InvalidOperationException($"List<int> & {id}");
 
         Logging.Error(exception);
         await Logging.FlushAsync();
 
-        var entry = File.ReadAllLines(Logging.LogFilePath).Single(line => line.Contains(exception.Message.Substring(14)));
+        var entry = File.ReadAllLines(Logging.LogFilePath).Single(line => line.Contains(id));
         Assert.Equal(exception.ToString(), XElement.Parse(entry).Element("M")!.Value);
     }
 

@@ -29,12 +29,13 @@ public class LoggingTests
     [Fact]
     public async Task MessageAndTopLevelMemberNameStayWellFormedXml()
     {
-        var message = $"a<b && c {Guid.NewGuid()}";
+        var id = Guid.NewGuid().ToString();
+        var message = $"a<b && c {id}";
 
         Logging.Info(message, "<Main>$");
         await Logging.FlushAsync();
 
-        var entry = XElement.Parse(File.ReadAllLines(Logging.LogFilePath).Single(line => line.Contains(message.Substring(9))));
+        var entry = XElement.Parse(File.ReadAllLines(Logging.LogFilePath).Single(line => line.Contains(id)));
         Assert.Equal("<Main>$", entry.Element("MN")!.Value);
         Assert.Equal(message, entry.Element("M")!.Value);
     }
