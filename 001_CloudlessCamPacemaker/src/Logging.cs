@@ -48,7 +48,7 @@ namespace CloudlessCam.Pacemaker
 		{
 			return Task.Run(async () =>
 			{
-				await LogRotationDelayProvider(TimeSpan.FromSeconds(10d)).ConfigureAwait(false);
+				await LogRotationDelayProvider(TimeSpan.FromSeconds(10)).ConfigureAwait(false);
 
 				string tempFilePath = null;
 				string tempZipPath = null;

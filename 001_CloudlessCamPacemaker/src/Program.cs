@@ -73,8 +73,7 @@ internal class Program
         LogStartupOnce();
         DotNetCoreEncoding.InitializeProviders();
 
-        var shouldHideConsoleWindow = IsWindowsPlatformProvider();
-        if (shouldHideConsoleWindow)
+        if (IsWindowsPlatformProvider())
         {
             try
             {
@@ -333,9 +332,9 @@ internal class Program
             var processArchitecture = RuntimeInformation.ProcessArchitecture.ToString();
 
             Info(
-                $"{"STARTAPPLICATION"} Environment: OS={osDescription}, OSArch={osArchitecture}, ProcessArch={processArchitecture}, Framework={frameworkDescription}, RuntimeVersion={Environment.Version}, Is64BitOS={Environment.Is64BitOperatingSystem}, Is64BitProcess={Environment.Is64BitProcess}, ProcessorCount={Environment.ProcessorCount}, Machine={Environment.MachineName}");
+                $"STARTAPPLICATION Environment: OS={osDescription}, OSArch={osArchitecture}, ProcessArch={processArchitecture}, Framework={frameworkDescription}, RuntimeVersion={Environment.Version}, Is64BitOS={Environment.Is64BitOperatingSystem}, Is64BitProcess={Environment.Is64BitProcess}, ProcessorCount={Environment.ProcessorCount}, Machine={Environment.MachineName}");
             Info(
-                $"{"STARTAPPLICATION"} Uptime: {uptime.ToString("c", CultureInfo.InvariantCulture)} (boot: {systemBootTimeUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)} UTC)");
+                $"STARTAPPLICATION Uptime: {uptime.ToString("c", CultureInfo.InvariantCulture)} (boot: {systemBootTimeUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)} UTC)");
         }
         catch (Exception ex)
         {

@@ -203,8 +203,7 @@ namespace CloudlessCam.Update
             var process = System.Diagnostics.Process.GetCurrentProcess();
             string processInfo = $"{process.ProcessName}:{process.Id}";
             var timestampFormatted = timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-            string text = $"<{Entry}><{Timestamp}>{timestampFormatted}</{Timestamp}><{Label}>{tag}</{Label}><{Process}>{processInfo}</{Process}><{MemberName}>{System.Security.SecurityElement.Escape(memberName)}</{MemberName}><{SourceFile}>{sourceFile}</{SourceFile}><{LineNumber}>{sourceLineNumber}</{LineNumber}><{Message}>{System.Security.SecurityElement.Escape(msg)}</{Message}></{Entry}>" + "\r\n";
-            return text;
+            return $"<{Entry}><{Timestamp}>{timestampFormatted}</{Timestamp}><{Label}>{tag}</{Label}><{Process}>{processInfo}</{Process}><{MemberName}>{System.Security.SecurityElement.Escape(memberName)}</{MemberName}><{SourceFile}>{sourceFile}</{SourceFile}><{LineNumber}>{sourceLineNumber}</{LineNumber}><{Message}>{System.Security.SecurityElement.Escape(msg)}</{Message}></{Entry}>\r\n";
         }
 
         private readonly struct LogEntry
@@ -404,8 +403,7 @@ namespace CloudlessCam.Update
             if (count == SpamWarningThreshold)
             {
                 // Emit the warning for this call site once each hour
-                var warningTag = "Warning";
-                WriteToFile(warningTag, $"Suppressing further {tag} logs for call site '{key}' after reaching {SpamWarningThreshold.ToString(CultureInfo.InvariantCulture)} entries within an hour. Will resume after cache reset.", memberName, sourceFilePath, sourceLineNumber);
+                WriteToFile("Warning", $"Suppressing further {tag} logs for call site '{key}' after reaching {SpamWarningThreshold.ToString(CultureInfo.InvariantCulture)} entries within an hour. Will resume after cache reset.", memberName, sourceFilePath, sourceLineNumber);
                 return false;
             }
             return count <= SpamWarningThreshold;
@@ -419,12 +417,10 @@ namespace CloudlessCam.Update
                 var snapshot = ExtendedLoggingSpamCounters.Where(kvp => kvp.Value > SpamWarningThreshold).ToList();
                 if (snapshot.Count > 0)
                 {
-                    var tag = "Debug";
-                    WriteToFile(tag, $"ExtendedLogging spam summary (last hour): {snapshot.Count.ToString(CultureInfo.InvariantCulture)} callsite(s) exceeded {SpamWarningThreshold.ToString(CultureInfo.InvariantCulture)} entries.", nameof(DumpAndClearExtendedLoggingSpamCounters), "Logging.cs", 0);
+                    WriteToFile("Debug", $"ExtendedLogging spam summary (last hour): {snapshot.Count.ToString(CultureInfo.InvariantCulture)} callsite(s) exceeded {SpamWarningThreshold.ToString(CultureInfo.InvariantCulture)} entries.", nameof(DumpAndClearExtendedLoggingSpamCounters), "Logging.cs", 0);
                     foreach (var kvp in snapshot)
                     {
-                        var perCallsiteTag = "Debug";
-                        WriteToFile(perCallsiteTag, $"  {kvp.Key} => {kvp.Value.ToString(CultureInfo.InvariantCulture)} entries", nameof(DumpAndClearExtendedLoggingSpamCounters), "Logging.cs", 0);
+                        WriteToFile("Debug", $"  {kvp.Key} => {kvp.Value.ToString(CultureInfo.InvariantCulture)} entries", nameof(DumpAndClearExtendedLoggingSpamCounters), "Logging.cs", 0);
                     }
                 }
             }
