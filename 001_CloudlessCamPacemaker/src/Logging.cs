@@ -245,10 +245,10 @@ namespace CloudlessCam.Pacemaker
 
 		private static string GetLogEntryText(string tag, string msg, string memberName, string sourceFilePath, int sourceLineNumber, DateTime timestamp)
 		{
-			var fullFileName = System.IO.Path.GetFileName(sourceFilePath);
+			var sourceFile = System.IO.Path.GetFileName(sourceFilePath);
 			var proc = System.Diagnostics.Process.GetCurrentProcess();
 			var processName = $"{proc.ProcessName}:{proc.Id}";
-			return $"<{Entry}><{Timestamp}>{timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)}</{Timestamp}><{Label}>{tag}</{Label}><{Process}>{processName}</{Process}><{MemberName}>{memberName}</{MemberName}><{SourceFile}>{fullFileName}</{SourceFile}><{LineNumber}>{sourceLineNumber}</{LineNumber}><{Message}>{System.Security.SecurityElement.Escape(msg)}</{Message}></{Entry}>\r\n";
+			return $"<{Entry}><{Timestamp}>{timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture)}</{Timestamp}><{Label}>{tag}</{Label}><{Process}>{processName}</{Process}><{MemberName}>{memberName}</{MemberName}><{SourceFile}>{sourceFile}</{SourceFile}><{LineNumber}>{sourceLineNumber}</{LineNumber}><{Message}>{System.Security.SecurityElement.Escape(msg)}</{Message}></{Entry}>\r\n";
 		}
 
 		private static async Task LogWriterAsync(CancellationToken cancellationToken)

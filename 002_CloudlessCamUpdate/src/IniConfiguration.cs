@@ -55,14 +55,14 @@ namespace CloudlessCam.Update
         {
             get
             {
-                var value = CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
-                var v = this.GetKey("UI", "Language");
-                if (!string.IsNullOrWhiteSpace(v))
+                var cultureLanguage = CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
+                var configuredLanguage = this.GetKey("UI", "Language");
+                if (!string.IsNullOrWhiteSpace(configuredLanguage))
                 {
-                    return v;
+                    return configuredLanguage;
                 }
                 else {
-                    return value;
+                    return cultureLanguage;
                 }
             }
         }
