@@ -6,7 +6,7 @@ Logging.InfoWriteLineAndLog($"UI language: {IniConfiguration.Instance.Language}"
 
 if (args.Length == 0)
 {
-    Console.WriteLine("Usage: dotnet run --project 002_CloudlessCamUpdate/example -- <program> [arguments...]");
+    Console.WriteLine("Usage: dotnet run --project CloudlessCam.Update/example -- <program> [arguments...]");
     await Logging.FlushAsync();
     return 1;
 }
